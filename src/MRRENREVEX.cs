@@ -122,12 +122,12 @@ namespace FensaVex
 
             // Blendshape weights run from 0 to 100, so a full opening with s1 = 1 gives aa a
             // weight of 100.
-            float g = open * 100f;
-            Set(aa, g * (0.45f + 0.55f * s1));
-            Set(oh, g * 0.6f * s2);
-            Set(ou, g * 0.35f * (1f - s1) * s3);    // ou fills when aa is closing
-            Set(ee, g * 0.4f * (1f - s2));
-            Set(ih, g * 0.3f * s3);
+            float weight = open * 100f;
+            Set(aa, weight * (0.45f + 0.55f * s1));
+            Set(oh, weight * 0.6f * s2);
+            Set(ou, weight * 0.35f * (1f - s1) * s3);    // ou fills when aa is closing
+            Set(ee, weight * 0.4f * (1f - s2));
+            Set(ih, weight * 0.3f * s3);
         }
 
         private void Set(int index, float weight)
